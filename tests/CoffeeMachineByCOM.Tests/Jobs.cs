@@ -1,0 +1,115 @@
+namespace CoffeeMachineByCOM.Tests
+{
+    using System;
+    using System.IO.Ports;
+    using System.Threading.Tasks;
+    using Xunit;
+
+    // Ogni test fa la macchina su ./COM7; COMClass ha stato statico (il watchdog), quindi uno alla volta
+    public class Jobs : IDisposable
+    {
+        private VirtualSerialPort machine = new VirtualSerialPort("COM7");
+        private COMClass com = new COMClass();
+
+        public Jobs()
+        {
+            Assert.True(com.Open(new SerialPort("COM7")));
+        }
+
+        public void Dispose()
+        {
+            com.Close();
+            machine.Dispose();
+        }
+
+        // Legge n byte dalla parte della macchina, entro ms millisecondi
+        private static byte[] Receive(VirtualSerialPort port, int n, int ms = 3000)
+        {
+            byte[] data = new byte[n];
+            Task read = Task.Run(() => { for (int got = 0; got < n; ) got += port.Machine.Read(data, got, n - got); });
+            Assert.True(read.Wait(ms), "nessun comando arrivato");
+            return data;
+        }
+
+        private static void NothingArrives(VirtualSerialPort port, int ms)
+        {
+            Assert.False(Task.Run(() => port.Machine.ReadByte()).Wait(ms), "arrivato un comando di troppo");
+        }
+
+        [Fact]
+        public void Connect()
+        {
+            Assert.True(com.exist());
+            Assert.True(com.isOpen());
+            Assert.False(new COMClass().Open(new SerialPort("COM9")));
+        }
+
+        [Fact]
+        public void Beverage()
+        {
+            com.setBeverageCMD(0x11, 0x22, 0x33, 0x44, 0x55, 0x66, 0x77);
+            com.SendBeverageCMD(COMClass.beverageType.SHORT_COFFEE);
+            com.SendBeverageCMD(COMClass.beverageType.CAPPUCCINO);
+            Assert.Equal(new byte[] { 0x0A, 0x05, 0x82, 0x0F, 0x11, 0xC6 }, Receive(machine, 6));
+            Assert.Equal(new byte[] { 0x0A, 0x05, 0x82, 0x0F, 0x66, 0xB1 }, Receive(machine, 6));
+        }
+
+        [Fact]
+        public void ParameterRead()
+        {
+            com.SendParRead(1200, 2);
+            com.SendParRead(100, 1);
+            Assert.Equal(new byte[] { 0x0A, 0x07, 0x95, 0xF0, 0x04, 0xB0, 0x02, 0x8B }, Receive(machine, 8));
+            Assert.Equal(new byte[] { 0x0A, 0x07, 0x95, 0x0F, 0x00, 0x64, 0x01, 0xA7 }, Receive(machine, 8));
+        }
+
+        [Fact]
+        public void ParameterWrite()
+        {
+            com.SendParWrite(200, 0x12345678);
+            Assert.Equal(new byte[] { 0x0A, 0x0A, 0x90, 0x0F, 0x00, 0xC8, 0x12, 0x34, 0x56, 0x78, 0x0A }, Receive(machine, 11));
+        }
+
+        [Fact]
+        public void LoadTest()
+        {
+            com.SendTest(0x0102, 10, 20, 30, 40);
+            com.SendTest(3, 10, 20, 30);
+            Assert.Equal(new byte[] { 0x0A, 0x0A, 0x80, 0x0F, 0x01, 0x02, 0x0A, 0x14, 0x1E, 0x28, 0xF1 }, Receive(machine, 11));
+            Assert.Equal(new byte[] { 0x0A, 0x08, 0x80, 0x0F, 0x03, 0x0A, 0x14, 0x1E, 0xDB }, Receive(machine, 9));
+        }
+
+        [Fact]
+        public void RawCommand()
+        {
+            com.SendGenericCmd(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x00 });
+            com.SendGenericCmd_No_Check(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x99 });
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x04 }, Receive(machine, 5));
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x99 }, Receive(machine, 5));
+        }
+
+        [Fact]
+        public void DataPoll()
+        {
+            com.SendDati0_1();
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x60, 0x0F, 0x34 }, Receive(machine, 5));
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x70, 0x0F, 0x24 }, Receive(machine, 5));
+        }
+
+        [Fact]
+        public void Queue()
+        {
+            com.setTimingReq(50);
+            com.SendParRead(1, 1);
+            com.SendDati0_1();
+            Assert.Equal(new byte[] { 0x0A, 0x07, 0x95, 0x0F, 0x00, 0x01, 0x01, 0xC2 }, Receive(machine, 8));
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x60, 0x0F, 0x34 }, Receive(machine, 5));
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x70, 0x0F, 0x24 }, Receive(machine, 5));
+            com.setTimingReq(1000);
+            com.SendDati0_1();
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x60, 0x0F, 0x34 }, Receive(machine, 5));
+            com.resetCommandList();
+            NothingArrives(machine, 1500);
+        }
+    }
+}
