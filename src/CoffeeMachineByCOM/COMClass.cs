@@ -105,7 +105,6 @@ namespace CoffeeMachineByCOM
                 String messaggio = e.Message;
                 return false;
             }
-            this.t1 = new System.Threading.Timer(new TimerCallback(t1Tick), null, 0, 30);
             this.comport.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(comport_DataReceived);
             noCommunicationTimer = new System.Timers.Timer(10000);
             noCommunicationTimer.Elapsed += new System.Timers.ElapsedEventHandler(noCommunicationTimer_Elapsed);
@@ -115,6 +114,7 @@ namespace CoffeeMachineByCOM
             if (rt == null)
             {
                 this.rt = new Thread(_Leggi);
+                this.rt.IsBackground = true;
             }
             if (!this.rt.IsAlive)
             {
@@ -501,6 +501,7 @@ namespace CoffeeMachineByCOM
                                 {
                                     recmessage = new recMessage();
                                     recmessage.message = message;
+                                    listMessages.Add(recmessage);
                                     PostMessage(receiverHandle, message, 0, message[1] + 1);
 
                                     PostMessage(receiverHandle, WM_BYTE_UNMNG_MSG, (IntPtr)this.byteInCoda, IntPtr.Zero);
@@ -550,6 +551,7 @@ namespace CoffeeMachineByCOM
         public void Close()
         {
             stopSend = true;
+            noCommunicationTimer.Stop();
             comport.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(comport_DataReceived);
             comport.Close();
         }

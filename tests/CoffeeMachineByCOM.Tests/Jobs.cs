@@ -2,6 +2,8 @@ namespace CoffeeMachineByCOM.Tests
 {
     using System;
     using System.IO.Ports;
+    using System.Linq;
+    using System.Threading;
     using System.Threading.Tasks;
     using Xunit;
 
@@ -110,6 +112,49 @@ namespace CoffeeMachineByCOM.Tests
             Assert.Equal(new byte[] { 0x0A, 0x04, 0x60, 0x0F, 0x34 }, Receive(machine, 5));
             com.resetCommandList();
             NothingArrives(machine, 1500);
+        }
+
+        [Fact]
+        public void ReceiveReplies()
+        {
+            byte[] xorFrame = { 0xA0, 0x04, 0x11, 0x22, 0xC2 };
+            byte[] crcFrame = { 0xD0, 0x06, 0x95, 0x0F, 0x33, 0x64, 0x72 };
+            // byte spuri, poi per ogni protocollo un frame valido e uno col check errato
+            byte[] bytes = new byte[] { 0x01, 0x02 }.Concat(xorFrame).Concat(new byte[] { 0xA0, 0x04, 0x11, 0x22, 0xC3 })
+                .Concat(new byte[] { 0xD0, 0x06, 0x95, 0x0F, 0x33, 0x64, 0x73 }).Concat(crcFrame).ToArray();
+            machine.Machine.Write(bytes, 0, bytes.Length);
+            for (int i = 0; i < 100 && com.listMessages.Count < 2; i++) Thread.Sleep(30);
+            Assert.Equal(new[] { xorFrame, crcFrame }, com.listMessages.Select(m => m.message));
+        }
+
+        [Fact]
+        public void Watchdog()
+        {
+            com.SendDati0_1();
+            Receive(machine, 10);
+            Assert.True(com.sentMsg);
+            for (int i = 0; i < 150 && com.sentMsg; i++) Thread.Sleep(100);
+            Assert.False(com.sentMsg);
+            Assert.True(com.isOpen());
+            com.SendParRead(1200, 2);
+            Assert.Equal(new byte[] { 0x0A, 0x07, 0x95, 0xF0, 0x04, 0xB0, 0x02, 0x8B }, Receive(machine, 8));
+        }
+
+        [Fact]
+        public void CloseAndChange()
+        {
+            using (VirtualSerialPort second = new VirtualSerialPort("COM8"))
+            {
+                com.Change(new SerialPort("COM8"));
+                com.SendDati0_1();
+                Assert.Equal(new byte[] { 0x0A, 0x04, 0x60, 0x0F, 0x34, 0x0A, 0x04, 0x70, 0x0F, 0x24 }, Receive(second, 10));
+                Assert.True(com.sentMsg);
+                com.Close();
+                Assert.False(com.isOpen());
+                Thread.Sleep(11000);
+                Assert.False(com.isOpen());
+                NothingArrives(machine, 100);
+            }
         }
     }
 }
