@@ -183,8 +183,13 @@ namespace CoffeeMachineByCOM
         }
         private bool sendCMD()
         {
-            MachineCommand cmd = Commandlist[0];
-            Commandlist.Remove(Commandlist[0]);
+            MachineCommand cmd;
+            lock (Commandlist)
+            {
+                if (Commandlist.Count == 0) return false;
+                cmd = Commandlist[0];
+                Commandlist.Remove(Commandlist[0]);
+            }
             try
             {
                 comport.Write(cmd.data, 0, cmd.data[1] + 1);
@@ -202,14 +207,14 @@ namespace CoffeeMachineByCOM
                 cmd[i] = data[i];
             }
 
-            cmd[data.Length - 1] = chkCalc(cmd, cmd[1]);
+            cmd[cmd[1]] = chkCalc(cmd, cmd[1]);
             machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
         public void SendGenericCmd_No_Check(byte[] data)
         {
             MachineCommand machcommand = new MachineCommand(data, data[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
 
@@ -222,7 +227,7 @@ namespace CoffeeMachineByCOM
             cmd[3] = 0x0F;
             cmd[4] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
 
             cmd = new byte[5];
             cmd[0] = 0x0a;
@@ -231,14 +236,14 @@ namespace CoffeeMachineByCOM
             cmd[3] = 0x0F;
             cmd[4] = chkCalc(cmd, cmd[1]);
             machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
             this.byteInCoda = this.buffer.count();
             PostMessage(receiverHandle, WM_BYTE_UNMNG_MSG, (IntPtr)this.byteInCoda, IntPtr.Zero);
 
         }
         public void resetCommandList()
         {
-            Commandlist.Clear();
+            lock (Commandlist) Commandlist.Clear();
         }
 
         public enum beverageType
@@ -271,7 +276,7 @@ namespace CoffeeMachineByCOM
             cmd[6] = (byte)npar2read;
             cmd[7] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
         public void SendParWrite(int par, int data2write)
@@ -296,7 +301,7 @@ namespace CoffeeMachineByCOM
             cmd[9] = (byte)(data2write & 0x000000FF);
             cmd[10] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
         public void SendTest(int loads, byte setpoint0, byte setpoint1, byte setpoint2, byte setpoint3)
@@ -314,7 +319,7 @@ namespace CoffeeMachineByCOM
             cmd[9] = setpoint3;
             cmd[10] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
         public void SendTest(int loads, byte setpoint0, byte setpoint1, byte setpoint2)
@@ -330,7 +335,7 @@ namespace CoffeeMachineByCOM
             cmd[7] = setpoint2;
             cmd[8] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
 
@@ -372,7 +377,7 @@ namespace CoffeeMachineByCOM
             cmd[4] = b;
             cmd[5] = chkCalc(cmd, cmd[1]);
             MachineCommand machcommand = new MachineCommand(cmd, cmd[1] + 1);
-            Commandlist.Add(machcommand);
+            lock (Commandlist) Commandlist.Add(machcommand);
         }
 
         public bool newProtocol;
@@ -463,7 +468,7 @@ namespace CoffeeMachineByCOM
                         case 1: // attesa di #bytes
                             {
                                 prec = letto;
-                                if (prec != 0)
+                                if (prec > 1)
                                 {
                                     stato = 2;
                                     message = new byte[prec + 1];
@@ -471,6 +476,7 @@ namespace CoffeeMachineByCOM
                                     message[1] = prec;
                                     k++;
                                 }
+                                else if (prec == 1) stato = 0; // frame senza byte di check: scartato
                             }
                             break;
                         case 2: // attesa dei byte successivi
@@ -589,21 +595,24 @@ namespace CoffeeMachineByCOM
         }
         public void insert(byte bi)
         {
-            this.bufferIn.Add(bi);
+            lock (bufferIn) this.bufferIn.Add(bi);
         }
         public void insert(byte[] bi)
         {
-            this.bufferIn.AddRange(bi);
+            lock (bufferIn) this.bufferIn.AddRange(bi);
         }
         public byte estract()
         {
-            byte returnValue = bufferIn.ElementAt<byte>(0);
-            bufferIn.Remove(returnValue);
-            return returnValue;
+            lock (bufferIn)
+            {
+                byte returnValue = bufferIn.ElementAt<byte>(0);
+                bufferIn.Remove(returnValue);
+                return returnValue;
+            }
         }
         public void clean()
         {
-            bufferIn.Clear();
+            lock (bufferIn) bufferIn.Clear();
         }
         public int count()
         {

@@ -86,8 +86,10 @@ namespace CoffeeMachineByCOM.Tests
         {
             com.SendGenericCmd(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x00 });
             com.SendGenericCmd_No_Check(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x99 });
+            com.SendGenericCmd(new byte[] { 0x0A, 0x04, 0x50, 0x0F }); // senza posto per il check
             Assert.Equal(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x04 }, Receive(machine, 5));
             Assert.Equal(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x99 }, Receive(machine, 5));
+            Assert.Equal(new byte[] { 0x0A, 0x04, 0x50, 0x0F, 0x04 }, Receive(machine, 5));
         }
 
         [Fact]
@@ -119,8 +121,8 @@ namespace CoffeeMachineByCOM.Tests
         {
             byte[] xorFrame = { 0xA0, 0x04, 0x11, 0x22, 0xC2 };
             byte[] crcFrame = { 0xD0, 0x06, 0x95, 0x0F, 0x33, 0x64, 0x72 };
-            // byte spuri, poi per ogni protocollo un frame valido e uno col check errato
-            byte[] bytes = new byte[] { 0x01, 0x02 }.Concat(xorFrame).Concat(new byte[] { 0xA0, 0x04, 0x11, 0x22, 0xC3 })
+            // byte spuri (anche un D0 con lunghezza 1), poi per ogni protocollo un frame valido e uno col check errato
+            byte[] bytes = new byte[] { 0x01, 0x02, 0xD0, 0x01 }.Concat(xorFrame).Concat(new byte[] { 0xA0, 0x04, 0x11, 0x22, 0xC3 })
                 .Concat(new byte[] { 0xD0, 0x06, 0x95, 0x0F, 0x33, 0x64, 0x73 }).Concat(crcFrame).ToArray();
             machine.Machine.Write(bytes, 0, bytes.Length);
             for (int i = 0; i < 100 && com.listMessages.Count < 2; i++) Thread.Sleep(30);
