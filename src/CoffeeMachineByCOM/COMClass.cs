@@ -92,8 +92,8 @@ namespace CoffeeMachineByCOM
             WM_NO_COM_MSG = RegisterWindowMessage("NO_COM_MSG");
             WM_BYTE_UNMNG_MSG = RegisterWindowMessage("BYTE_UNMNG_MSG");
             comport = com;
-            int csize = int.Parse(com.PortName.Replace("COM", ""));
-            comRef = (IntPtr)csize;
+            int comNumber = int.Parse(com.PortName.Replace("COM", ""));
+            comRef = (IntPtr)comNumber;
             try
             {
                 comport.Open();
@@ -436,7 +436,7 @@ namespace CoffeeMachineByCOM
         {
             recMessage recmessage = new recMessage();
             byte letto = 0;
-            byte prec = 0;
+            byte lunghezza = 0;
             bool continua = false;
             int stato = 0;
             int k = 0;
@@ -467,31 +467,31 @@ namespace CoffeeMachineByCOM
                             break;
                         case 1: // attesa di #bytes
                             {
-                                prec = letto;
-                                if (prec > 1)
+                                lunghezza = letto;
+                                if (lunghezza > 1)
                                 {
                                     stato = 2;
-                                    message = new byte[prec + 1];
+                                    message = new byte[lunghezza + 1];
                                     message[0] = cmdRec;
-                                    message[1] = prec;
+                                    message[1] = lunghezza;
                                     k++;
                                 }
-                                else if (prec == 1) stato = 0; // frame senza byte di check: scartato
+                                else if (lunghezza == 1) stato = 0; // frame senza byte di check: scartato
                             }
                             break;
                         case 2: // attesa dei byte successivi
 
                             bool validMessage;
-                            if (k < prec - 1)
-                            { //fino a prec-1
+                            if (k < lunghezza - 1)
+                            { //fino a lunghezza-1
                                 message[k + 1] = letto;
                                 k++;
                             }
                             else
                             {
                                 message[k + 1] = letto;
-                                ushort crcCalc = CalculateCRC16(0x1D0F, prec - 1, message);
-                                ushort crcInCmd = (ushort)((message[prec - 1] << 8) + message[prec]);
+                                ushort crcCalc = CalculateCRC16(0x1D0F, lunghezza - 1, message);
+                                ushort crcInCmd = (ushort)((message[lunghezza - 1] << 8) + message[lunghezza]);
 
                                 if (message[0] == 0xD0) // METODO del CRC
                                 {
@@ -499,8 +499,8 @@ namespace CoffeeMachineByCOM
                                 }
                                 else // METODO del XOR
                                 {
-                                    chkCalc(message, prec);
-                                    validMessage = (message[prec] == chkCalc(message, prec)) ? true : false;
+                                    chkCalc(message, lunghezza);
+                                    validMessage = (message[lunghezza] == chkCalc(message, lunghezza)) ? true : false;
                                 }
                                 
                                 if (validMessage)
@@ -515,7 +515,7 @@ namespace CoffeeMachineByCOM
                                     stato = 0;
                                     k = 0;
                                     string s = "";
-                                    for (int i = 0; i < prec + 1; i++)
+                                    for (int i = 0; i < lunghezza + 1; i++)
                                     {
                                         s = s + String.Format("{0:X2} ", message[i]);
                                     }
