@@ -8,12 +8,12 @@ namespace CoffeeMachineByCOM.Tests
     using Xunit;
 
     // Ogni test fa la macchina su ./COM7; COMClass ha stato statico (il watchdog), quindi uno alla volta
-    public class Jobs : IDisposable
+    public class COMClassTests : IDisposable
     {
         private VirtualSerialPort machine = new VirtualSerialPort("COM7");
         private COMClass com = new COMClass();
 
-        public Jobs()
+        public COMClassTests()
         {
             Assert.True(com.Open(new SerialPort("COM7")));
         }
