@@ -70,8 +70,8 @@ namespace CoffeeMachineByCOM
                 crc16 = (UInt16)((crc16 >> 8) | (crc16 << 8));
                 crc16 ^= in_buffer[i];
                 crc16 ^= (UInt16)((crc16 & 0xFF) >> 4);
-                crc16 ^= (UInt16)(((ushort)(crc16 << 8)) << 4);
-                crc16 ^= (UInt16)((((crc16 & 0xFF))) << 4 << 1);
+                crc16 ^= (UInt16)((crc16 << 8) << 4);
+                crc16 ^= (UInt16)(((crc16 & 0xFF) << 4) << 1);
             }
             return (crc16);
         }
@@ -102,7 +102,6 @@ namespace CoffeeMachineByCOM
             catch (Exception e)
 
             {
-                String messaggio = e.Message;
                 return false;
             }
             this.comport.DataReceived += new System.IO.Ports.SerialDataReceivedEventHandler(comport_DataReceived);
@@ -265,11 +264,11 @@ namespace CoffeeMachineByCOM
             cmd[2] = 149;
             if (par > 999 && par < 3000)
             {
-                cmd[3] = (byte)240;
+                cmd[3] = 240;
             }
             else
             {
-                cmd[3] = (byte)15;
+                cmd[3] = 15;
             }
             cmd[4] = (byte)((par & 0xFF00) >> 8);
             cmd[5] = (byte)(par & 0x00FF);
@@ -287,11 +286,11 @@ namespace CoffeeMachineByCOM
             cmd[2] = 144;
             if (par > 999 && par < 3000)
             {
-                cmd[3] = (byte)240;
+                cmd[3] = 240;
             }
             else
             {
-                cmd[3] = (byte)15;
+                cmd[3] = 15;
             }
             cmd[4] = (byte)((par & 0xFF00) >> 8);
             cmd[5] = (byte)(par & 0x00FF);
@@ -309,8 +308,8 @@ namespace CoffeeMachineByCOM
             byte[] cmd = new byte[11];
             cmd[0] = 0x0a;
             cmd[1] = 0x0a;
-            cmd[2] = (byte)128;
-            cmd[3] = (byte)15;
+            cmd[2] = 128;
+            cmd[3] = 15;
             cmd[4] = (byte)((loads & 0xFF00) >> 8);
             cmd[5] = (byte)(loads & 0x00FF);
             cmd[6] = setpoint0;
@@ -327,8 +326,8 @@ namespace CoffeeMachineByCOM
             byte[] cmd = new byte[10];
             cmd[0] = 0x0a;
             cmd[1] = 0x08;
-            cmd[2] = (byte)128;
-            cmd[3] = (byte)15;
+            cmd[2] = 128;
+            cmd[3] = 15;
             cmd[4] = (byte)(loads & 0x00FF);
             cmd[5] = setpoint0;
             cmd[6] = setpoint1;
@@ -499,7 +498,6 @@ namespace CoffeeMachineByCOM
                                 }
                                 else // METODO del XOR
                                 {
-                                    chkCalc(message, lunghezza);
                                     validMessage = (message[lunghezza] == chkCalc(message, lunghezza)) ? true : false;
                                 }
                                 
@@ -514,11 +512,6 @@ namespace CoffeeMachineByCOM
 
                                     stato = 0;
                                     k = 0;
-                                    string s = "";
-                                    for (int i = 0; i < lunghezza + 1; i++)
-                                    {
-                                        s = s + String.Format("{0:X2} ", message[i]);
-                                    }
                                     try
                                     {
                                         noCommunicationTimer.Stop();
